@@ -14,7 +14,7 @@ using System.Web.Script.Serialization;
 
 internal class BootForm : Form
 {
-    const string BASE = "https://updates.example/";
+    static readonly string BASE = Environment.GetEnvironmentVariable("GLOWSHARD_BASE_URL") ?? "https://updates.example/";
     const string BOOT_VERSION = "1.1.1";
     static readonly Color BG = Color.FromArgb(18, 16, 20);
     static readonly Color RED = Color.FromArgb(133, 54, 67);
