@@ -139,7 +139,7 @@ internal class BootForm : Form
                 Set("Проверяем обновления…", "", -1);
                 bool restartingLauncher = false;
                 try { restartingLauncher = UpdateJar(jar, javaw); }
-                catch (Exception) when (!File.Exists(jar + ".pending") && File.Exists(jar)) { }
+                catch (WebException) when (!File.Exists(jar + ".pending") && File.Exists(jar)) { }
                 if (!restartingLauncher)
                 {
                     Set("Запускаем лаунчер…", "", 1);
