@@ -16,11 +16,15 @@ public class JobTests
     static Boot Installed()
     {
         var boot = new Boot();
-        UpdateServer.PublishRelease(boot.Release, Boot.Javaw, 1);
-        boot.Serve();
-        boot.Run();
-        boot.LauncherLog(boot.AppDir, 1);
-        return boot;
+        try
+        {
+            UpdateServer.PublishRelease(boot.Release, Boot.Javaw, 1);
+            boot.Serve();
+            boot.Run();
+            boot.LauncherLog(boot.AppDir, 1);
+            return boot;
+        }
+        catch { boot.Dispose(); throw; }   // a window left open would stand in the next test's way
     }
 
     [Fact]
