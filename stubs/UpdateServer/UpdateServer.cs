@@ -33,6 +33,9 @@ public sealed class UpdateServer : IDisposable
             catch (Exception) { return; }
             using (var response = context.Response)
             {
+                // One request a connection: under load, Mono's HttpWebRequest now and then fails
+                // with ReceiveFailure when it reuses a kept-alive connection to this listener.
+                response.KeepAlive = false;
                 var path = Path.Combine(root, context.Request.Url.AbsolutePath.TrimStart('/'));
                 if (!File.Exists(path)) { response.StatusCode = 404; continue; }
                 var bytes = File.ReadAllBytes(path);
