@@ -56,11 +56,8 @@ public sealed class UpdateServer : IDisposable
         var folder = Path.Combine(root, Path.GetDirectoryName(manifest));
         Directory.CreateDirectory(folder);
         File.WriteAllBytes(Path.Combine(folder, file), content);
-        var hash = new StringBuilder();
-        using (var sha = SHA256.Create())
-            foreach (var b in sha.ComputeHash(content)) hash.Append(b.ToString("x2"));
         var json = "{\"Version\":\"" + version + "\",\"File\":\"" + file + "\",\"Size\":" + content.Length
-                   + ",\"Sha256\":\"" + hash + "\",\"Issued\":" + issued + "}";
+                   + ",\"Sha256\":\"" + Sha256(content) + "\",\"Issued\":" + issued + "}";
         var bytes = Encoding.UTF8.GetBytes(json);
         File.WriteAllBytes(Path.Combine(root, manifest), bytes);
         using (var key = Assembly.GetExecutingAssembly().GetManifestResourceStream("release-private-key.xml"))
@@ -71,6 +68,15 @@ public sealed class UpdateServer : IDisposable
             rsa.FromXmlString(reader.ReadToEnd());
             File.WriteAllText(Path.Combine(root, manifest + ".sig"), Convert.ToBase64String(rsa.SignData(bytes, "SHA256")));
         }
+    }
+
+    /// <summary>Lowercase SHA-256 hex, as a manifest gives it.</summary>
+    public static string Sha256(byte[] content)
+    {
+        var hash = new StringBuilder();
+        using (var sha = SHA256.Create())
+            foreach (var b in sha.ComputeHash(content)) hash.Append(b.ToString("x2"));
+        return hash.ToString();
     }
 
     /// <summary>A release: the runtime archive holding javaw as jre/bin/javaw.exe, and a launcher JAR.</summary>

@@ -1,18 +1,11 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using Xunit;
 
 /// <summary>One end-to-end test a job (shared/JOBS.md), each through the built Glowshard.exe.</summary>
 public class JobTests
 {
-    static string Sha256(string path)
-    {
-        using (var sha = SHA256.Create())
-            return string.Concat(sha.ComputeHash(File.ReadAllBytes(path)).Select(b => b.ToString("x2")));
-    }
-
     static Boot Installed()
     {
         var boot = new Boot();
@@ -47,7 +40,7 @@ public class JobTests
             UpdateServer.PublishRelease(boot.Release, Boot.Javaw, 1);
             boot.Serve();
             boot.Run("--user", "a\"b");
-            var runtime = Path.Combine(boot.AppDir, "jre", "sha256-" + Sha256(Path.Combine(boot.Release, "jre", "jre.zip")));
+            var runtime = Path.Combine(boot.AppDir, "jre", "sha256-" + UpdateServer.Sha256(File.ReadAllBytes(Path.Combine(boot.Release, "jre", "jre.zip"))));
             Assert.True(File.Exists(Path.Combine(runtime, "bin", "javaw.exe")));
             Assert.Equal(File.ReadAllBytes(Path.Combine(boot.Release, "Launcher.jar")), File.ReadAllBytes(boot.Jar));
             Assert.Equal("-Dlauncher.noJavaCheck=true -Dfile.encoding=UTF-8 -jar " + boot.Jar
@@ -100,7 +93,7 @@ public class JobTests
             var archive = UpdateServer.Zip("jdk-18/bin/javaw.exe", File.ReadAllBytes(Boot.Javaw));
             UpdateServer.Publish(boot.Release, "jre/manifest.json", "jre-18.zip", archive, "18", 2);
             boot.Run("updated");
-            var runtime = Path.Combine(boot.AppDir, "jre", "sha256-" + Sha256(Path.Combine(boot.Release, "jre", "jre-18.zip")));
+            var runtime = Path.Combine(boot.AppDir, "jre", "sha256-" + UpdateServer.Sha256(File.ReadAllBytes(Path.Combine(boot.Release, "jre", "jre-18.zip"))));
             Assert.True(File.Exists(Path.Combine(runtime, "bin", "javaw.exe")));
             Assert.True(Directory.Exists(old));
             Assert.Contains(" updated ", boot.LauncherLog(boot.AppDir, 2)[1]);
