@@ -229,14 +229,14 @@ internal class BootForm : Form
 
     static int CompareVersion(string a, string b)
     {
-        var as1 = a.Split('.');
-        var bs = b.Split('.');
-        for (int i = 0; i < Math.Max(as1.Length, bs.Length); i++) {
+        var aParts = a.Split('.');
+        var bParts = b.Split('.');
+        for (int i = 0; i < Math.Max(aParts.Length, bParts.Length); i++) {
             int x = 0, y = 0;
             // Missing parts count as 0, so "1.1" equals "1.1.0". A part that is not numeric raises
             // an error instead of being compared as text.
-            if (i < as1.Length && !int.TryParse(as1[i], out x)) throw new IOException("Неверная версия: " + a);
-            if (i < bs.Length && !int.TryParse(bs[i], out y)) throw new IOException("Неверная версия: " + b);
+            if (i < aParts.Length && !int.TryParse(aParts[i], out x)) throw new IOException("Неверная версия: " + a);
+            if (i < bParts.Length && !int.TryParse(bParts[i], out y)) throw new IOException("Неверная версия: " + b);
             if (x != y) return x.CompareTo(y);
         }
         return 0;
