@@ -86,9 +86,9 @@ internal class BootForm : Form
         th.Start();
     }
 
-    void Set(string st, string sb, float p)
+    void Set(string status, string sub, float progress)
     {
-        status = st; sub = sb; progress = p;
+        this.status = status; this.sub = sub; this.progress = progress;
     }
 
     /// <summary>
