@@ -533,9 +533,8 @@ internal class BootForm : Form
     // ---------- JAR ----------
     bool UpdateJar(string jar, string javaw)
     {
-        // Publiczny klucz jest wbudowany w lokalny bootstrap, nie pobierany z serwera.
-        var publicKey = ReadReleasePublicKey();
-        var m = ReadManifest("launcher-manifest.json", publicKey);
+        // The public key is embedded in the boot program, never fetched from the server.
+        var m = ReadManifest("launcher-manifest.json", ReadReleasePublicKey());
         if (!m.File.EndsWith(".jar", StringComparison.OrdinalIgnoreCase))
             throw new IOException("Манифест должен ссылаться на JAR.");
         if (MatchesManifest(jar, m)) return false;
